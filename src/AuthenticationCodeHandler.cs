@@ -323,7 +323,7 @@ namespace SuperAuthenticationCode.ServerControl
             {
                 // For RANDOM_COLOR no brush is made here. It is set per character before the brush
                 // is first used in DrawString.
-                case ForeColorFillingMode.COLOR_PRIMITIVE: foreBrush = new SolidBrush(AuthenticationCode.foregroundColor);
+                case ForeColorFillingMode.PURE_COLOR: foreBrush = new SolidBrush(AuthenticationCode.foregroundColor);
                     break;
                 case ForeColorFillingMode.GRADIENT_COLOR: foreBrush = new LinearGradientBrush(new Rectangle(0, 0, AuthenticationCode.imageWidth, AuthenticationCode.imageHeight), this.GetRandomColor(ColorSaturation.HIGH_SATURATION, AuthenticationCode.stringOpacity), this.GetRandomColor(ColorSaturation.HIGH_SATURATION, AuthenticationCode.stringOpacity), randomNum.Next(0, 360));
                     break;
@@ -335,10 +335,10 @@ namespace SuperAuthenticationCode.ServerControl
                 //随机字体大小微调
                 switch (AuthenticationCode.codeFontSizeMode)
                 {
-                    case FontSizeMode.NORMAL_SIZE:
+                    case FontSizeMode.SIZE_FIXED:
                         charFontSize = charSizeMaxNum;
                         break;
-                    case FontSizeMode.RANDOM_SIZE:
+                    case FontSizeMode.SIZE_VARY:
                         // The upper bound is exclusive. If min equals max, Next returns min.
                         charFontSize = randomNum.Next(charSizeMinNum, charSizeMaxNum);
                         break;
@@ -347,7 +347,7 @@ namespace SuperAuthenticationCode.ServerControl
                 //随机安全验证码字体
                 switch (AuthenticationCode.codeFontMode)
                 {
-                    case FontMode.RANDOM_FONT:
+                    case FontMode.FONT_LIMITED:
                         if (AuthenticationCode.codeFonts == null || AuthenticationCode.codeFonts.Count == 0)
                         {
                             // If no fonts are configured, the system default font name is used.
