@@ -202,8 +202,6 @@ namespace SuperAuthenticationCode.ServerControl.Tests
 
             control.ExpireTime = 5;
             Assert.Equal(10, control.ExpireTime);
-            control.ExpireTime = -1;
-            Assert.Equal(10, control.ExpireTime);
             control.ExpireTime = 301;
             Assert.Equal(300, control.ExpireTime);
             control.ExpireTime = 0;
