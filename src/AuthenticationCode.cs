@@ -254,11 +254,13 @@ namespace SuperAuthenticationCode.ServerControl
         {
             get
             {
-                // The list is created lazily and stored in a static field, so font items parsed
-                // from markup for any instance are added to the single shared list.
-                return (codeFonts == null) ? (codeFonts = new List<AuthenticationCodeFontArrayItem>()) : codeFonts;
+                // Each instance creates its own list on first use and stores it in the static field
+                // that the handler reads, so markup parsed again on every request replaces the
+                // shared font items instead of adding to them, and no two requests add to one list.
+                return (fonts == null) ? (codeFonts = fonts = new List<AuthenticationCodeFontArrayItem>()) : fonts;
             }
         }
+        private List<AuthenticationCodeFontArrayItem> fonts;
         internal static List<AuthenticationCodeFontArrayItem> codeFonts;
 
         //验证码背景动态设置

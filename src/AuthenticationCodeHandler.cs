@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -245,6 +246,7 @@ namespace SuperAuthenticationCode.ServerControl
                 {
                     designedPen = new Pen(this.GetRandomColor(ColorSaturation.LOW_SATURATION, randomNum.Next(50, 101)), 0);
                     imageOutput.DrawRectangle(designedPen, randomNum.Next(AuthenticationCode.imageWidth), randomNum.Next(AuthenticationCode.imageHeight), 1, 1);
+                    designedPen.Dispose();
                 }
                 //绘制图像噪纹
                 for (int i = 0; i < Math.Sqrt(noiseNum); i++)
@@ -252,6 +254,7 @@ namespace SuperAuthenticationCode.ServerControl
                     designedPen = new Pen(this.GetRandomColor(ColorSaturation.LOW_SATURATION, randomNum.Next(50, 101)), 0);
                     imageOutput.DrawEllipse(designedPen, randomNum.Next(AuthenticationCode.imageWidth), randomNum.Next(AuthenticationCode.imageHeight), randomNum.Next(2, 5), randomNum.Next(2, 5));
                     imageOutput.DrawRectangle(designedPen, randomNum.Next(AuthenticationCode.imageWidth), randomNum.Next(AuthenticationCode.imageHeight), randomNum.Next(1, 5), randomNum.Next(1, 5));
+                    designedPen.Dispose();
                 }
 
                 //绘制干扰线
@@ -264,10 +267,12 @@ namespace SuperAuthenticationCode.ServerControl
                     {
                         designedPen = new Pen(this.GetRandomColor(ColorSaturation.LOW_SATURATION, randomNum.Next(50, 76)), 0);
                         imageOutput.DrawLine(designedPen, randomNum.Next(bitmap.Width), randomNum.Next(bitmap.Height), randomNum.Next(bitmap.Width), randomNum.Next(bitmap.Height));
+                        designedPen.Dispose();
                     }
                 }
             }
 
+            imageOutput.Dispose();
             return bitmap;
         }
 
@@ -279,7 +284,8 @@ namespace SuperAuthenticationCode.ServerControl
         public Bitmap DrawForegroundImage(string[] authCode)
         {
             //获取当前环境可用的字体集合
-            FontFamily[] fontFamilyArray = new InstalledFontCollection().Families;
+            InstalledFontCollection installedFontCollection = new InstalledFontCollection();
+            FontFamily[] fontFamilyArray = installedFontCollection.Families;
             int charFontSize = 0;
             Brush foreBrush = null;
             Font charFont = null;
@@ -348,14 +354,16 @@ namespace SuperAuthenticationCode.ServerControl
                 switch (AuthenticationCode.codeFontMode)
                 {
                     case FontMode.FONT_LIMITED:
-                        if (AuthenticationCode.codeFonts == null || AuthenticationCode.codeFonts.Count == 0)
+                        // The list is read once, since a page request may store a new one meanwhile.
+                        List<AuthenticationCodeFontArrayItem> codeFonts = AuthenticationCode.codeFonts;
+                        if (codeFonts == null || codeFonts.Count == 0)
                         {
                             // If no fonts are configured, the system default font name is used.
                             charFont = new Font(SystemFonts.DefaultFont.Name, charFontSize, FontStyle.Regular);
                         }
                         else
                         {
-                            charFont = new Font(AuthenticationCode.codeFonts[randomNum.Next(AuthenticationCode.codeFonts.Count)].AuthCodeFont.Name, charFontSize, FontStyle.Regular);
+                            charFont = new Font(codeFonts[randomNum.Next(codeFonts.Count)].AuthCodeFont.Name, charFontSize, FontStyle.Regular);
                         }
                         break;
                     case FontMode.FONT_FREE:
@@ -374,6 +382,10 @@ namespace SuperAuthenticationCode.ServerControl
                 //针对每单个字符进行颜色图样填充
                 if (AuthenticationCode.codeStringFillingMode == ForeColorFillingMode.RANDOM_COLOR)
                 {
+                    if (foreBrush != null)
+                    {
+                        foreBrush.Dispose();
+                    }
                     foreBrush = new SolidBrush(this.GetRandomColor(ColorSaturation.HIGH_SATURATION, AuthenticationCode.stringOpacity));
                 }
 
@@ -400,6 +412,7 @@ namespace SuperAuthenticationCode.ServerControl
                     // The angle is -45..44 degrees.
                     newMatrix.RotateAt(randomNum.Next(-45, 45), drawPosition, MatrixOrder.Append);
                     imageOutput.Transform = newMatrix;
+                    newMatrix.Dispose();
                 }
 
                 //图像输出
@@ -412,6 +425,7 @@ namespace SuperAuthenticationCode.ServerControl
                     // rotation.
                     imageOutput.Transform = oldMatrix;
                 }
+                charFont.Dispose();
             }
 
             //前景是否增加噪线
@@ -426,9 +440,19 @@ namespace SuperAuthenticationCode.ServerControl
                     // Each line starts in the left half and ends in the right half, so it crosses
                     // the middle of the image.
                     imageOutput.DrawLine(drawPen, randomNum.Next(bitmap.Width / 2), randomNum.Next(bitmap.Height), randomNum.Next(bitmap.Width / 2, bitmap.Width), randomNum.Next(bitmap.Height));
+                    drawPen.Dispose();
                 }
             }
 
+            //释放绘制资源
+            foreBrush.Dispose();
+            oldMatrix.Dispose();
+            imageOutput.Dispose();
+            foreach (FontFamily fontFamily in fontFamilyArray)
+            {
+                fontFamily.Dispose();
+            }
+            installedFontCollection.Dispose();
             return bitmap;
         }
 
@@ -486,6 +510,7 @@ namespace SuperAuthenticationCode.ServerControl
                 }
             }
 
+            imageOutput.Dispose();
             return resultImage;
         }
 
@@ -503,6 +528,7 @@ namespace SuperAuthenticationCode.ServerControl
             //输出背景与前景图像
             combineGraphics.DrawImage(backgroundImage, 0, 0);
             combineGraphics.DrawImage(foregroundImage, 0, 0);
+            combineGraphics.Dispose();
 
             return outBitmap;
         }
@@ -550,17 +576,21 @@ namespace SuperAuthenticationCode.ServerControl
                     {
                         if (AuthenticationCode.isForegroundDynamic)
                         {
+                            tempForegroundBitmap.Dispose();
                             tempForegroundBitmap = this.DistortImage(foregroundImage, 3, Math.PI * i / 5);
                         }
 
                         if (AuthenticationCode.isBackgroundDynamic)
                         {
+                            backgroundImage.Dispose();
                             backgroundImage = this.DrawBackgroundImage();
                         }
 
                         resultImage = this.CombineImageLayers(backgroundImage, tempForegroundBitmap);
                         gifEncoder.AddFrame(resultImage);
+                        resultImage.Dispose();
                     }
+                    tempForegroundBitmap.Dispose();
                 }
                 else
                 {
@@ -573,16 +603,19 @@ namespace SuperAuthenticationCode.ServerControl
                     {
                         if (AuthenticationCode.isForegroundDynamic)
                         {
+                            foregroundImage.Dispose();
                             foregroundImage = this.DrawForegroundImage(authCodeArray);
                         }
 
                         if (AuthenticationCode.isBackgroundDynamic)
                         {
+                            backgroundImage.Dispose();
                             backgroundImage = this.DrawBackgroundImage();
                         }
 
                         resultImage = this.CombineImageLayers(backgroundImage, foregroundImage);
                         gifEncoder.AddFrame(resultImage);
+                        resultImage.Dispose();
                     }
                 }
 
@@ -595,13 +628,18 @@ namespace SuperAuthenticationCode.ServerControl
                 {
                     // A static image uses phase 0, so the same settings always give the same wave
                     // shape.
+                    Bitmap undistortedImage = foregroundImage;
                     foregroundImage = this.DistortImage(foregroundImage, 3, 0);
+                    undistortedImage.Dispose();
                 }
 
                 //合并图像组件并输出静态png图像类型到内存流
                 resultImage = this.CombineImageLayers(backgroundImage, foregroundImage);
                 resultImage.Save(imageStream, ImageFormat.Png);
+                resultImage.Dispose();
             }
+            backgroundImage.Dispose();
+            foregroundImage.Dispose();
 
             // This is the concatenated code that the caller stores for comparison. It matches the
             // characters drawn in the image.
@@ -630,12 +668,17 @@ namespace SuperAuthenticationCode.ServerControl
             //若设置了扭曲参数则进行相应处理
             if (AuthenticationCode.allowDistortion)
             {
+                Bitmap undistortedImage = foregroundImage;
                 foregroundImage = this.DistortImage(foregroundImage, 3, 0);
+                undistortedImage.Dispose();
             }
 
             //合并图像组件并输出静态png图像类型到文件
             resultImage = this.CombineImageLayers(backgroundImage, foregroundImage);
             resultImage.Save(imageSavingPath, ImageFormat.Png);
+            resultImage.Dispose();
+            backgroundImage.Dispose();
+            foregroundImage.Dispose();
         }
 
         #region IHttpHandler 成员

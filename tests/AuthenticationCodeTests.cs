@@ -123,6 +123,9 @@ namespace SuperAuthenticationCode.ServerControl.Tests
         {
             control.CodeFontMode = FontMode.FONT_LIMITED;
             control.CodeFonts.Add(new AuthenticationCodeFontArrayItem { AuthCodeFont = new Font("DejaVu Serif", 10) });
+            //每次请求重建控件时，标记中的字体项替换共享列表而不累积
+            new AuthenticationCode().CodeFonts.Add(new AuthenticationCodeFontArrayItem { AuthCodeFont = new Font("DejaVu Serif", 10) });
+            Assert.Single(AuthenticationCode.codeFonts);
             control.CodeColorMode = ForeColorFillingMode.PURE_COLOR;
             control.CodeFontSizeMode = FontSizeMode.SIZE_VARY;
 
