@@ -80,7 +80,7 @@ namespace SuperAuthenticationCode.ServerControl
             }
             // Opacity is a percentage that is scaled to an alpha value. For example, 50 becomes
             // (int)(0.5 * 255) = 127.
-            return Color.FromArgb((int)(((double)opacity / 100d) * 255), this.ColorFromHsiToRgb(h, s, i));
+            return Color.FromArgb((int)(opacity / 100d * 255), this.ColorFromHsiToRgb(h, s, i));
         }
 
         /// <summary>
@@ -183,7 +183,7 @@ namespace SuperAuthenticationCode.ServerControl
                 switch (AuthenticationCode.contentField)
                 {
                     case CharacterContentField.DIGIT_ONLY:
-                        resultCharArray[i] = (this.NextSecureNumber(0, 10)).ToString();
+                        resultCharArray[i] = this.NextSecureNumber(0, 10).ToString();
                         break;
                     case CharacterContentField.LETTER_ONLY:
                         resultCharArray[i] = letterArray[this.NextSecureNumber(0, letterArray.Length)];
@@ -199,7 +199,7 @@ namespace SuperAuthenticationCode.ServerControl
                         Byte firstByte = Convert.ToByte(this.NextSecureNumber(176, 216));
                         Byte secondByte;
 
-                        if (firstByte == Convert.ToByte(215))
+                        if (firstByte == 215)
                         {
                             // Row D7 ends at F9, so its second byte is limited to 161..249 (A1..F9
                             // in hex).
@@ -397,11 +397,11 @@ namespace SuperAuthenticationCode.ServerControl
                 {
                     // This is the centre of cell i. DrawString below subtracts half the measured
                     // size so that the glyph is centred on this point.
-                    drawPosition = new PointF((float)(sizeEffect + i * charCellSize), (float)(AuthenticationCode.imageHeight / 2));
+                    drawPosition = new PointF(sizeEffect + i * charCellSize, AuthenticationCode.imageHeight / 2);
                 }
                 else
                 {
-                    drawPosition = new PointF((float)(AuthenticationCode.imageWidth / 2), (float)(sizeEffect + i * charCellSize));
+                    drawPosition = new PointF(AuthenticationCode.imageWidth / 2, sizeEffect + i * charCellSize);
                 }
 
                 //若为“方位相关”则进行随机角度旋转
@@ -483,7 +483,7 @@ namespace SuperAuthenticationCode.ServerControl
                         // distortionRate and a period of 20*pi (about 63) pixels. Pixels pushed
                         // outside the image are dropped, which leaves transparent gaps at the
                         // edges.
-                        tempHorOrVer = (int)((double)distortionRate * Math.Sin(i / 10d + initialPhase) + j);
+                        tempHorOrVer = (int)(distortionRate * Math.Sin(i / 10d + initialPhase) + j);
                         if (tempHorOrVer >= 0 && tempHorOrVer < sourceImage.Height)
                         {
                             resultImage.SetPixel(i, tempHorOrVer, oldColor);
@@ -501,7 +501,7 @@ namespace SuperAuthenticationCode.ServerControl
                         Color oldColor = sourceImage.GetPixel(j, i);
                         // In the vertical case the shift depends on the row index i and moves
                         // pixels horizontally.
-                        tempHorOrVer = (int)((double)distortionRate * Math.Sin(i / 10d + initialPhase) + j);
+                        tempHorOrVer = (int)(distortionRate * Math.Sin(i / 10d + initialPhase) + j);
                         if (tempHorOrVer >= 0 && tempHorOrVer < sourceImage.Width)
                         {
                             resultImage.SetPixel(tempHorOrVer, i, oldColor);
