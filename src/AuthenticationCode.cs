@@ -387,11 +387,11 @@ namespace SuperAuthenticationCode.ServerControl
             get
             {
                 // Design-time preview is on by default.
-                return livePreview == true ? LivePreviewMode.ON : LivePreviewMode.OFF;
+                return livePreview ? LivePreviewMode.ON : LivePreviewMode.OFF;
             }
             set
             {
-                livePreview = value == LivePreviewMode.ON ? true : false;
+                livePreview = value == LivePreviewMode.ON;
             }
         }
 
@@ -419,10 +419,7 @@ namespace SuperAuthenticationCode.ServerControl
             object storedTime = HttpContext.Current.Session["AuthCodeGenerateTime"];
             if (storedTime == null || userInput == null)
                 return false;
-            DateTime currentTime = System.DateTime.Now;
-            DateTime generateTime = (DateTime)storedTime;
-            TimeSpan time = currentTime - generateTime;
-            bool isValid;
+            TimeSpan time = DateTime.Now - (DateTime)storedTime;
             string authCode = (string)HttpContext.Current.Session["AuthenticationCode"];
             // A missing code returns false before the removal below, so only a present code is
             // consumed.
@@ -437,13 +434,11 @@ namespace SuperAuthenticationCode.ServerControl
             // expireTime seconds fails even when the text matches; with the default of 60, a code
             // entered 61 seconds after generation is rejected.
             if (expireTime != 0 && time.TotalSeconds > expireTime)
-                isValid = false;//超出验证时间范围
+                return false;//超出验证时间范围
             else if (isCaseSensitive)
-                isValid = authCode.Equals(userInput.Trim());//区分大小写
+                return authCode.Equals(userInput.Trim());//区分大小写
             else
-                isValid = authCode.ToUpper().Equals(userInput.Trim().ToUpper());//不区分大小写
-
-            return isValid;
+                return authCode.ToUpper().Equals(userInput.Trim().ToUpper());//不区分大小写
         }
     }
 }

@@ -59,8 +59,7 @@ namespace SuperAuthenticationCode.ServerControl
         /// <returns>返回色彩对象</returns>
         private Color GetRandomColor(ColorSaturation saturationMode, int opacity)
         {
-            int h = 0, s = 0, i = 0;
-            h = randomNum.Next(0, 360);
+            int h = randomNum.Next(0, 360), s = 0, i = 0;
             switch (saturationMode)
             {
                 case ColorSaturation.HIGH_SATURATION:
@@ -92,7 +91,6 @@ namespace SuperAuthenticationCode.ServerControl
         /// <returns>RGB色彩对象</returns>
         private Color ColorFromHsiToRgb(int h, int s, int i)
         {
-            int R, G, B;
             // Hue, saturation and intensity are normalised to 0..1 before the sector calculation.
             double H = (double)h / 360;
             double S = (double)s / 100;
@@ -126,10 +124,7 @@ namespace SuperAuthenticationCode.ServerControl
             }
             // Convert.ToInt32 rounds to the nearest integer and does not truncate, so 0.999 * 255
             // gives 255.
-            R = Convert.ToInt32(r * 255);
-            G = Convert.ToInt32(g * 255);
-            B = Convert.ToInt32(b * 255);
-            return Color.FromArgb(R, G, B);
+            return Color.FromArgb(Convert.ToInt32(r * 255), Convert.ToInt32(g * 255), Convert.ToInt32(b * 255));
         }
 
         /// <summary>
@@ -138,8 +133,6 @@ namespace SuperAuthenticationCode.ServerControl
         /// <returns>验证码字符数组</returns>
         public string[] AuthenticationCodeGenerate()
         {
-            string[] resultCharArray;
-
             // The code page must be available to the runtime, because CN_CHAR_ONLY decodes
             // two-byte values through it.
             Encoding chineseEncoding = Encoding.GetEncoding("gb2312");
@@ -176,7 +169,7 @@ namespace SuperAuthenticationCode.ServerControl
 
             // The array length follows charNum, and every element is filled in the loop for the
             // content modes listed.
-            resultCharArray = new string[AuthenticationCode.charNum];
+            string[] resultCharArray = new string[AuthenticationCode.charNum];
 
             for (int i = 0; i < AuthenticationCode.charNum; i++)
             {
