@@ -289,7 +289,6 @@ namespace SuperAuthenticationCode.ServerControl
 
             //计算字符平均占用尺寸
             int charCellSize = 0;
-            int sizeEffect = 0;
             PointF drawPosition;
             Matrix oldMatrix = imageOutput.Transform;
 
@@ -303,7 +302,7 @@ namespace SuperAuthenticationCode.ServerControl
             {
                 // Characters are laid out along the longer side. For example, 120x40 with 4
                 // characters gives cellSize 30, max size min(30, 30) = 30, min size 18, and
-                // sizeEffect 15 (half a cell, used to centre each character).
+                // halfCellSize 15 (half a cell, used to centre each character).
                 charCellSize = AuthenticationCode.imageWidth / AuthenticationCode.charNum;
                 charSizeMaxNum = (int)((AuthenticationCode.imageHeight * 0.75 < charCellSize) ? (AuthenticationCode.imageHeight * 0.75) : charCellSize);
             }
@@ -315,7 +314,7 @@ namespace SuperAuthenticationCode.ServerControl
 
             //最小字符尺寸（同时也是浮动的阈值）
             int charSizeMinNum = (int)(charSizeMaxNum * 0.6);
-            sizeEffect = charCellSize / 2;
+            int halfCellSize = charCellSize / 2;
 
             //填充安全验证字符串颜色笔刷
             switch (AuthenticationCode.codeStringFillingMode)
@@ -370,7 +369,7 @@ namespace SuperAuthenticationCode.ServerControl
                 }
 
                 //计算字符浮动幅度
-                int sizeHold = charFontSize / 5;
+                int charFloatRange = charFontSize / 5;
 
                 //针对每单个字符进行颜色图样填充
                 if (AuthenticationCode.codeStringFillingMode == ForeColorFillingMode.RANDOM_COLOR)
@@ -390,11 +389,11 @@ namespace SuperAuthenticationCode.ServerControl
                 {
                     // This is the centre of cell i. DrawString below subtracts half the measured
                     // size so that the glyph is centred on this point.
-                    drawPosition = new PointF(sizeEffect + i * charCellSize, AuthenticationCode.imageHeight / 2);
+                    drawPosition = new PointF(halfCellSize + i * charCellSize, AuthenticationCode.imageHeight / 2);
                 }
                 else
                 {
-                    drawPosition = new PointF(AuthenticationCode.imageWidth / 2, sizeEffect + i * charCellSize);
+                    drawPosition = new PointF(AuthenticationCode.imageWidth / 2, halfCellSize + i * charCellSize);
                 }
 
                 //若为“方位相关”则进行随机角度旋转
@@ -409,7 +408,7 @@ namespace SuperAuthenticationCode.ServerControl
                 }
 
                 //图像输出
-                imageOutput.DrawString(authCode[i], charFont, foreBrush, drawPosition.X - charSize.Width / 2 + randomNum.Next(-sizeHold, sizeHold), drawPosition.Y - charSize.Height / 2 + randomNum.Next(-sizeHold, sizeHold));
+                imageOutput.DrawString(authCode[i], charFont, foreBrush, drawPosition.X - charSize.Width / 2 + randomNum.Next(-charFloatRange, charFloatRange), drawPosition.Y - charSize.Height / 2 + randomNum.Next(-charFloatRange, charFloatRange));
 
                 //若为“方位相关”则复位图像变幻矩阵
                 if (AuthenticationCode.allowCharRotation)
@@ -461,7 +460,7 @@ namespace SuperAuthenticationCode.ServerControl
             //实例化图像输出流面板并计算尺寸
             Bitmap resultImage = new Bitmap(sourceImage.Width, sourceImage.Height);
             Graphics imageOutput = Graphics.FromImage(resultImage);
-            int tempHorOrVer;
+            int shiftedIndex;
 
             //扭曲源图片
             if (AuthenticationCode.imageWidth >= AuthenticationCode.imageHeight)
@@ -476,10 +475,10 @@ namespace SuperAuthenticationCode.ServerControl
                         // distortionRate and a period of 20*pi (about 63) pixels. Pixels pushed
                         // outside the image are dropped, which leaves transparent gaps at the
                         // edges.
-                        tempHorOrVer = (int)(distortionRate * Math.Sin(i / 10d + initialPhase) + j);
-                        if (tempHorOrVer >= 0 && tempHorOrVer < sourceImage.Height)
+                        shiftedIndex = (int)(distortionRate * Math.Sin(i / 10d + initialPhase) + j);
+                        if (shiftedIndex >= 0 && shiftedIndex < sourceImage.Height)
                         {
-                            resultImage.SetPixel(i, tempHorOrVer, oldColor);
+                            resultImage.SetPixel(i, shiftedIndex, oldColor);
                         }
                     }
                 }
@@ -494,10 +493,10 @@ namespace SuperAuthenticationCode.ServerControl
                         Color oldColor = sourceImage.GetPixel(j, i);
                         // In the vertical case the shift depends on the row index i and moves
                         // pixels horizontally.
-                        tempHorOrVer = (int)(distortionRate * Math.Sin(i / 10d + initialPhase) + j);
-                        if (tempHorOrVer >= 0 && tempHorOrVer < sourceImage.Width)
+                        shiftedIndex = (int)(distortionRate * Math.Sin(i / 10d + initialPhase) + j);
+                        if (shiftedIndex >= 0 && shiftedIndex < sourceImage.Width)
                         {
-                            resultImage.SetPixel(tempHorOrVer, i, oldColor);
+                            resultImage.SetPixel(shiftedIndex, i, oldColor);
                         }
                     }
                 }
